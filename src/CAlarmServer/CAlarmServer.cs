@@ -43,6 +43,12 @@ namespace CAlarmServer
 		[DispId(2)]			
 		void AddMsg(string Msg, long Type, long ServerNo, long DevNo);
 	} 
+
+	[Guid("56961F5E-29CA-4C44-8BFB-E1D137F5B6C4"),
+		InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	public interface CAlarmServerEvents
+	{
+	}
     
 	[Guid("B1422615-48BD-4e52-A9E1-4B564B099F31"), 
 		ClassInterface(ClassInterfaceType.None), 
