@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Collections;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Text.RegularExpressions;
@@ -140,6 +141,7 @@ namespace CAlarmServer
 			m_SmsData = Config;
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void ThreadProcess()
 		{
 			for(;;)
