@@ -86,7 +86,10 @@ namespace CAlarmServer
 			mdata.ServerNo	= ServerNo;
 			mdata.DevNo		= DevNo;
 	
-			m_SendObject.SetMsgArray(mdata);
+			lock (this)
+			{
+				m_SendObject.SetMsgArray(mdata);
+			}
 		}
 
 		private void CreateThread()
@@ -122,7 +125,7 @@ namespace CAlarmServer
 		
 		private SendServer.SEND_SERVER_STATE m_State;					//	发送线程的状态
 		private SMS_CONFIG				m_SmsData;						//发送配置表
-		private ArrayList				m_MsgArray = new ArrayList();	//发送消息队列
+		private ArrayList				m_MsgArray = ArrayList.Synchronized(new ArrayList());	//发送消息队列
 	
 		//该系列数组用来限制在TIMER内向同一手机发送相同内容的短信
 		private int[,]					m_CamMotionDura		= new int[64,64];
@@ -146,9 +149,13 @@ namespace CAlarmServer
 		{
 			for(;;)
 			{
-				if (QueryMsgCount() <= 0)
+				lock (m_MsgArray.SyncRoot)
 				{
-					break;
+					if (QueryMsgCount() <= 0)
+					{
+						m_State = SendServer.SEND_SERVER_STATE.SEND_SERVER_STOP;
+						break;
+					}
 				}
 
 				Send();
@@ -164,6 +171,8 @@ namespace CAlarmServer
 		/// </summary>
 		private void Send() 
 		{		
+			int Num = QueryMsgCount();
+
 			// 依次发送一条发送消息队列中的第一个短信给三组手机
 			for (int i=0; i<3; i++) 
 			{
@@ -182,8 +191,6 @@ namespace CAlarmServer
 					Phone = m_SmsData.Phone3;
 				}		
 
-				int Num = QueryMsgCount();
-
 				if ((Num > 0) && (Num < MAX_MESSAGE_NUM) && (Phone != null))
 				{
 					SMS_MESSAGE	m_Msg	= (SMS_MESSAGE)m_MsgArray[0];
@@ -195,16 +202,16 @@ namespace CAlarmServer
 				//消息太多，则删除
 				else if ((Num >= MAX_MESSAGE_NUM) && (Phone != null))
 				{
-					Dispatch("Message too many, will be deleted, please to CMS log query");
+					Dispatch(MsgCommand(m_SmsData.ComPort, m_SmsData.Baudrate, Phone, "Message too many, will be deleted, please to CMS log query"));
 				}
 			}
 						
 			//发送后删除掉该条消息
-			if ((QueryMsgCount() > 0) && (QueryMsgCount() < MAX_MESSAGE_NUM))
+			if ((Num > 0) && (Num < MAX_MESSAGE_NUM))
 			{
 				m_MsgArray.RemoveAt(0);
 			}
-			else if (QueryMsgCount() >= MAX_MESSAGE_NUM)
+			else if (Num >= MAX_MESSAGE_NUM)
 			{
 				m_MsgArray.Clear();	    
 			}
@@ -250,35 +257,35 @@ namespace CAlarmServer
 			switch (Msg.Type)
 			{
 				case SMS_TYPE.SMS_SYS_WARN:
-							if ((SysTime - m_SysWarnDura[Msg.ServerNo]) > TimeOut)
+							if ((uint)(SysTime - m_SysWarnDura[Msg.ServerNo]) > TimeOut)
 							{
 								m_SysWarnDura[Msg.ServerNo] = SysTime;
 								Temp = true;
 							}
 							break;
 				case SMS_TYPE.SMS_SYS_ERROR:
-							if ((SysTime - m_SysErrorDura[Msg.ServerNo]) > TimeOut)
+							if ((uint)(SysTime - m_SysErrorDura[Msg.ServerNo]) > TimeOut)
 							{
 								m_SysErrorDura[Msg.ServerNo] = SysTime;
 								Temp = true;
 							}
 							break;
 				case SMS_TYPE.SMS_CAMERA_MOTION:
-							if ((SysTime - m_CamMotionDura[Msg.ServerNo,Msg.DevNo]) > TimeOut)
+							if ((uint)(SysTime - m_CamMotionDura[Msg.ServerNo,Msg.DevNo]) > TimeOut)
 							{
 								m_CamMotionDura[Msg.ServerNo,Msg.DevNo]   = SysTime;
 								Temp = true;
 							}
 							break;
 				case SMS_TYPE.SMS_CAMERA_NO_SIGNAL:
-							if ((SysTime - m_CamNosignalDura[Msg.ServerNo,Msg.DevNo]) > TimeOut)
+							if ((uint)(SysTime - m_CamNosignalDura[Msg.ServerNo,Msg.DevNo]) > TimeOut)
 							{
 								m_CamNosignalDura[Msg.ServerNo,Msg.DevNo] = SysTime;
 								Temp = true;
 							}
 							break;
 				case SMS_TYPE.SMS_DI:
-							if ((SysTime - m_DiDura[Msg.ServerNo,Msg.DevNo]) > TimeOut)
+							if ((uint)(SysTime - m_DiDura[Msg.ServerNo,Msg.DevNo]) > TimeOut)
 							{
 								m_DiDura[Msg.ServerNo,Msg.DevNo] = SysTime;
 								Temp = true;
@@ -291,12 +298,16 @@ namespace CAlarmServer
 			if (Temp == true)
 			{
 				//把这些发送命令加进消息队列里面,发送队列中的消息的最大数量为MAX_MESSAGE_NUM
-				m_MsgArray.Add(Msg);
-		
-				if (m_State == SendServer.SEND_SERVER_STATE.SEND_SERVER_STOP)
+				lock (m_MsgArray.SyncRoot)
 				{
-					ThreadProcess();	
-				}			
+					m_MsgArray.Add(Msg);
+		
+					if (m_State == SendServer.SEND_SERVER_STATE.SEND_SERVER_STOP)
+					{
+						m_State = SendServer.SEND_SERVER_STATE.SEND_SERVER_PLAY;
+						new Thread(new ThreadStart(ThreadProcess)).Start();
+					}
+				}
 			}
 		}
 
