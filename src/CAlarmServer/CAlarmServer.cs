@@ -251,7 +251,7 @@ namespace CAlarmServer
 		public void SetMsgArray(SMS_MESSAGE Msg)
 		{
 			int	SysTime = System.Environment.TickCount;
-			int	TimeOut = Convert.ToInt32(m_SmsData.Duration) * MAX_MESSAGE_NUM;
+			int	TimeOut = Convert.ToInt32(m_SmsData.Duration) * 1000;
 			bool	Temp = false;
 			
 			switch (Msg.Type)
