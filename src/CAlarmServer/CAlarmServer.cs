@@ -193,9 +193,9 @@ namespace CAlarmServer
 
 				if ((Num > 0) && (Num < MAX_MESSAGE_NUM) && (Phone != null))
 				{
-					SMS_MESSAGE	m_Msg	= (SMS_MESSAGE)m_MsgArray[0];
+					SMS_MESSAGE	Message	= (SMS_MESSAGE)m_MsgArray[0];
 									
-					String Parameter = MsgCommand(m_SmsData.ComPort, m_SmsData.Baudrate, Phone, m_Msg.Msg);
+					String Parameter = MsgCommand(m_SmsData.ComPort, m_SmsData.Baudrate, Phone, Message.Msg);
 					
 					Dispatch(Parameter);
 				}
@@ -224,14 +224,14 @@ namespace CAlarmServer
 		private void Dispatch(string Context)
 		{
 			Process			gsmSendSms	= new Process(); 
-			string	m_CurrentWorkDirectory;
+			string	FileName;
 			
 			//得到当前的进程路径，为多线程方式
-			m_CurrentWorkDirectory = Directory.GetCurrentDirectory() + "\\gsmsendsms.exe";
-			m_CurrentWorkDirectory = m_CurrentWorkDirectory.Replace("\\bin\\Debug","");  
-			m_CurrentWorkDirectory = m_CurrentWorkDirectory.Replace("\\bin\\Release","");  
+			FileName = Directory.GetCurrentDirectory() + "\\gsmsendsms.exe";
+			FileName = FileName.Replace("\\bin\\Debug","");  
+			FileName = FileName.Replace("\\bin\\Release","");  
 		
-			gsmSendSms.StartInfo.FileName = m_CurrentWorkDirectory;
+			gsmSendSms.StartInfo.FileName = FileName;
 			gsmSendSms.StartInfo.Arguments = Context;
 
 
