@@ -252,7 +252,7 @@ namespace CAlarmServer
 		{
 			int	SysTime = System.Environment.TickCount;
 			int	TimeOut = Convert.ToInt32(m_SmsData.Duration) * 1000;
-			bool	Temp = false;
+			bool	Accepted = false;
 			
 			switch (Msg.Type)
 			{
@@ -260,42 +260,42 @@ namespace CAlarmServer
 							if ((uint)(SysTime - m_SysWarnDura[Msg.ServerNo]) > TimeOut)
 							{
 								m_SysWarnDura[Msg.ServerNo] = SysTime;
-								Temp = true;
+								Accepted = true;
 							}
 							break;
 				case SMS_TYPE.SMS_SYS_ERROR:
 							if ((uint)(SysTime - m_SysErrorDura[Msg.ServerNo]) > TimeOut)
 							{
 								m_SysErrorDura[Msg.ServerNo] = SysTime;
-								Temp = true;
+								Accepted = true;
 							}
 							break;
 				case SMS_TYPE.SMS_CAMERA_MOTION:
 							if ((uint)(SysTime - m_CamMotionDura[Msg.ServerNo,Msg.DevNo]) > TimeOut)
 							{
 								m_CamMotionDura[Msg.ServerNo,Msg.DevNo]   = SysTime;
-								Temp = true;
+								Accepted = true;
 							}
 							break;
 				case SMS_TYPE.SMS_CAMERA_NO_SIGNAL:
 							if ((uint)(SysTime - m_CamNosignalDura[Msg.ServerNo,Msg.DevNo]) > TimeOut)
 							{
 								m_CamNosignalDura[Msg.ServerNo,Msg.DevNo] = SysTime;
-								Temp = true;
+								Accepted = true;
 							}
 							break;
 				case SMS_TYPE.SMS_DI:
 							if ((uint)(SysTime - m_DiDura[Msg.ServerNo,Msg.DevNo]) > TimeOut)
 							{
 								m_DiDura[Msg.ServerNo,Msg.DevNo] = SysTime;
-								Temp = true;
+								Accepted = true;
 							}
 							break;
 				default:
 								break;
 			}
 
-			if (Temp == true)
+			if (Accepted == true)
 			{
 				//把这些发送命令加进消息队列里面,发送队列中的消息的最大数量为MAX_MESSAGE_NUM
 				lock (m_MsgArray.SyncRoot)
